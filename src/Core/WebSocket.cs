@@ -305,7 +305,7 @@ public sealed class WebSocketConnector : IWebSocketConnector
                         "no answer from " + address);
                 case SocketError.HostNotFound:
                 case SocketError.NoData:
-                    return new ConnectFailure(ConnectFailureKind.AddressNotFound,
+                    return new ConnectFailure(ConnectFailureKind.NameNotFound,
                         "address not found: " + address);
                 default:
                     return new ConnectFailure(ConnectFailureKind.Unreachable,

@@ -269,7 +269,7 @@ namespace TriMesh.CrestronHome
             foreach (KeyValuePair<string, DriverEntityValue?> item in values)
             {
                 // On Restore every value counts as empty. The address becomes "", the port 443,
-                // the token is cleared, the certificate check goes back to BridgeCertificate, and
+                // the token is cleared, the certificate check goes back to SiCertificate, and
                 // the known shades item is skipped. So savedShades stays null, and the start below
                 // does not happen.
                 bool empty = restoring || !item.Value.HasValue;
@@ -305,10 +305,10 @@ namespace TriMesh.CrestronHome
                 else if (item.Key == CertificateItem)
                 {
                     // Only the text Off, in any case, turns the check off. Anything else,
-                    // including an empty value, means BridgeCertificate.
+                    // including an empty value, means SiCertificate.
                     after.CertificateCheck = (!empty && string.Equals(Text(item.Value), CertificateOff, StringComparison.OrdinalIgnoreCase))
                         ? CertificateCheck.Off
-                        : CertificateCheck.BridgeCertificate;
+                        : CertificateCheck.SiCertificate;
                 }
                 else if (item.Key == KnownShadesItem)
                 {
