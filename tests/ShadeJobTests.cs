@@ -202,7 +202,7 @@ namespace TriMesh.Tests
                 host.Run(LeftShade, "stop");
                 DriverHost.WaitFor(() => host.Text("tileStatus", LeftShade) == "Stopping", "the stop");
                 DriverHost.WaitFor(() => heard.Has("\"deviceUid\":\"zigbee-101\",\"command\":\"motor.move\",\"args\":{\"direction\":\"stop\"}"), "the stop at the bridge");
-                Assert.Equal("60", host.Text("openPercent", LeftShade));
+                DriverHost.WaitFor(() => host.Text("openPercent", LeftShade) == "60", "the shade where it stopped");
 
                 string ghost = ShadeIds.ForUid("zigbee-109");
                 DriverHost.WaitFor(() => host.Child(ghost) != null, "the shade the bridge lists under another uid");
