@@ -59,7 +59,7 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
                 case null: text.Append("null"); return;
                 case string s: text.Append(s); return;
                 case bool b: text.Append(b ? "true" : "false"); return;
-                case long or int or double: text.Append(Convert.ToString(item, CultureInfo.InvariantCulture)); return;
+                case long or int: text.Append(Convert.ToString(item, CultureInfo.InvariantCulture)); return;
                 case Enum: text.Append(item); return;
                 case IDictionary map:
                     text.Append('{');
