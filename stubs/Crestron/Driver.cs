@@ -180,12 +180,6 @@ namespace Crestron.DeviceDrivers.SDK
         {
             DriverEntityValue named;
             string id = arguments.TryGetValue("command", out named) ? named.GetValue<string>() : null;
-            return Run(getCommand, logger, id, arguments);
-        }
-
-        internal static DriverEntityValue? Run(Func<string, EntityCommandHandler> getCommand, IComponentLogger logger,
-            string id, IDictionary<string, DriverEntityValue> arguments)
-        {
             EntityCommandHandler command = getCommand(id);
             if (command != null) return command(arguments);
             if (logger != null) logger.Log(LogEntryLevel.Warning, "No command " + id + ".");
@@ -196,21 +190,21 @@ namespace Crestron.DeviceDrivers.SDK
     /// <summary>extension:setPropertyValue — sets "property" to "value" through its set command (openPercent through setOpenPercent).</summary>
     public sealed class ExtensionSetPropertyValueExecutor : IEntityCommandExecutor
     {
-        private readonly Func<string, EntityCommandHandler> getCommand;
-        private readonly IComponentLogger logger;
+        private readonly ExtensionDoCommandExecutor commands;
 
         public ExtensionSetPropertyValueExecutor(Func<string, EntityCommandHandler> getCommand, IComponentLogger logger)
         {
-            this.getCommand = getCommand;
-            this.logger = logger;
+            commands = new ExtensionDoCommandExecutor(getCommand, logger);
         }
 
         public DriverEntityValue? Execute(IDictionary<string, DriverEntityValue> arguments)
         {
             string property = arguments["property"].GetValue<string>();
-            string id = "set" + char.ToUpperInvariant(property[0]) + property.Substring(1);
-            return ExtensionDoCommandExecutor.Run(getCommand, logger, id,
-                new Dictionary<string, DriverEntityValue> { { "value", arguments["value"] } });
+            return commands.Execute(new Dictionary<string, DriverEntityValue>
+            {
+                { "command", new DriverEntityValue("set" + char.ToUpperInvariant(property[0]) + property.Substring(1)) },
+                { "value", arguments["value"] },
+            });
         }
     }
 }
