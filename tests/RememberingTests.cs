@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using TriMesh.BridgeStandIn;
 using TriMesh.Core;
@@ -69,6 +70,23 @@ namespace TriMesh.Tests
                 Assert.True(host.Log.Has("TriMesh bridge driver stopping."));
                 Assert.Contains("\"uid\":\"sdn-0A1B2C\"", StoredList(host));
                 DriverHost.WaitFor(() => heard.Has("disconnected"), "the driver to hang up");
+
+                // A shade directory stopped while its client runs on takes no more shades from it.
+                var queue = new SerialQueue(null);
+                var listed = new ManualResetEventSlim();
+                using (var client = new BridgeClient(null))
+                {
+                    var directory = new ShadeDirectory(client, null, queue, null, null);
+                    directory.Dispose();
+                    client.DeviceListReplaced += list => listed.Set();
+                    client.Configure(new BridgeSettings { Address = "127.0.0.1:" + bridge.Port, Token = DriverHost.Token, CertificateCheck = CertificateCheck.Off });
+                    client.Start();
+                    Assert.True(listed.Wait(TimeSpan.FromSeconds(20)), "the device list");
+                    var drained = new ManualResetEventSlim();
+                    queue.Post(drained.Set);
+                    drained.Wait();
+                    Assert.Empty(directory.Shades);
+                }
             }
         }
 

@@ -17,6 +17,11 @@ namespace TriMesh.Core {
         private readonly ILog log;
         private bool connected;
         private bool disposed;
+        // Kept so that Dispose can let go of the client's events.
+        private readonly Action<IList<DeviceSnapshot>> listReplaced;
+        private readonly Action<DeviceSnapshot> deviceChanged;
+        private readonly Action<string> deviceRemoved;
+        private readonly Action<bool> connectedChanged;
         private readonly Dictionary<string, GroupTracker> trackers = new Dictionary<string, GroupTracker>(StringComparer.Ordinal);
         // The left-out groups already logged, so each is said once rather than on every refresh.
         private readonly HashSet<string> saidLeftOut = new HashSet<string>(StringComparer.Ordinal);
@@ -33,10 +38,10 @@ namespace TriMesh.Core {
             this.log = log ?? new NullLog();
 
             // Any change to the devices can change the groups, so each one works them out again.
-            bridge.DeviceListReplaced += list => this.queue.Post(Refresh);
-            bridge.DeviceChanged += device => this.queue.Post(Refresh);
-            bridge.DeviceRemoved += uid => this.queue.Post(Refresh);
-            bridge.ConnectedChanged += up => this.queue.Post(() => OnConnected(up));
+            bridge.DeviceListReplaced += listReplaced = list => this.queue.Post(Refresh);
+            bridge.DeviceChanged += deviceChanged = device => this.queue.Post(Refresh);
+            bridge.DeviceRemoved += deviceRemoved = uid => this.queue.Post(Refresh);
+            bridge.ConnectedChanged += connectedChanged = up => this.queue.Post(() => OnConnected(up));
             directory.ShadeChanged += OnShadeChanged;
 
             this.queue.Post(() => {
@@ -110,6 +115,12 @@ namespace TriMesh.Core {
         }
 
         public void Dispose() {
+            // As in ShadeDirectory, the client and the shades may run on without this directory.
+            bridge.DeviceListReplaced -= listReplaced;
+            bridge.DeviceChanged -= deviceChanged;
+            bridge.DeviceRemoved -= deviceRemoved;
+            bridge.ConnectedChanged -= connectedChanged;
+            directory.ShadeChanged -= OnShadeChanged;
             queue.Post(() => {
                 disposed = true;
                 foreach (GroupTracker t in trackers.Values) { t.Dispose(); }

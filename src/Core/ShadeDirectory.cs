@@ -19,6 +19,11 @@ namespace TriMesh.Core {
         private readonly IShadeMemory memory;
         private readonly ILog log;
         private bool connected;
+        // Kept so that Dispose can let go of the client's events.
+        private readonly Action<IList<DeviceSnapshot>> listReplaced;
+        private readonly Action<DeviceSnapshot> deviceChanged;
+        private readonly Action<string> deviceRemoved;
+        private readonly Action<bool> connectedChanged;
         private readonly object gate = new object();
         /// <summary>
         /// The lock guards the dictionary because Shades and Find may be called from any thread.
@@ -37,10 +42,10 @@ namespace TriMesh.Core {
 
             // Each client event is re-posted before it is handled, keeping all work on the queue
             // in arrival order.
-            bridge.DeviceListReplaced += list => this.queue.Post(() => Reconcile(list));
-            bridge.DeviceChanged += device => this.queue.Post(() => OnDeviceChanged(device));
-            bridge.DeviceRemoved += uid => this.queue.Post(() => OnDeviceRemoved(uid));
-            bridge.ConnectedChanged += up => this.queue.Post(() => OnConnected(up));
+            bridge.DeviceListReplaced += listReplaced = list => this.queue.Post(() => Reconcile(list));
+            bridge.DeviceChanged += deviceChanged = device => this.queue.Post(() => OnDeviceChanged(device));
+            bridge.DeviceRemoved += deviceRemoved = uid => this.queue.Post(() => OnDeviceRemoved(uid));
+            bridge.ConnectedChanged += connectedChanged = up => this.queue.Post(() => OnConnected(up));
 
             // The starting state is read after subscribing, so a list that arrives meanwhile is
             // also handled, through its event.
@@ -190,6 +195,12 @@ namespace TriMesh.Core {
         }
 
         public void Dispose() {
+            // The client may run on, so its events are let go of first: nothing it says after this
+            // adds or updates a shade, nor keeps this directory alive.
+            bridge.DeviceListReplaced -= listReplaced;
+            bridge.DeviceChanged -= deviceChanged;
+            bridge.DeviceRemoved -= deviceRemoved;
+            bridge.ConnectedChanged -= connectedChanged;
             queue.Post(() => {
                 // Trackers stay in the dictionary; each only stops publishing once its own queued
                 // disposal runs.

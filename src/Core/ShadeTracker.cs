@@ -328,9 +328,13 @@ namespace TriMesh.Core {
         }
 
         private void ArmSettle(TimeSpan delay) {
-            // Only one settle timer exists; re-arming replaces it.
+            // Only one settle timer exists; re-arming replaces it. A timer that had already fired,
+            // its callback still queued, is no longer the one in settleTimer, so that callback
+            // does nothing.
             CancelTimer(ref settleTimer);
-            settleTimer = scheduler.Schedule(delay, () => Post(() => {
+            IDisposable timer = null;
+            timer = settleTimer = scheduler.Schedule(delay, () => Post(() => {
+                if (settleTimer != timer) { return; }
                 settleTimer = null;
                 // Moving and disposed are rechecked because the move may have ended, or the
                 // tracker been disposed, between scheduling and running.
@@ -356,7 +360,10 @@ namespace TriMesh.Core {
             remembered = clean;
             int save = clean.Value;
             CancelTimer(ref rememberTimer);
-            rememberTimer = scheduler.Schedule(RememberAfter, () => Post(() => {
+            IDisposable timer = null;
+            timer = rememberTimer = scheduler.Schedule(RememberAfter, () => Post(() => {
+                // As with the settle timer, a callback queued before a newer save is stale.
+                if (rememberTimer != timer) { return; }
                 rememberTimer = null;
                 if (!disposed) { memory.Remember(Uid, save); }
             }));
