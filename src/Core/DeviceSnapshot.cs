@@ -202,15 +202,15 @@ namespace TriMesh.Core {
             }
             // "equal" and "complementary" spelt out as tolerances; a pair that reads as
             // both is no evidence.
-            bool reportedIsComplement = Math.Abs(carried.Value - reported.Value) < 0.5;
-            bool reportedMatches = Math.Abs(carried.Value + reported.Value - 100.0) < 0.5;
+            bool reportedMatches = Math.Abs(carried.Value - reported.Value) < 0.5;
+            bool reportedIsComplement = Math.Abs(carried.Value + reported.Value - 100.0) < 0.5;
             // Example: radio 30 with bridge 30 gives PercentClosed, and radio 30 with bridge 70
             // gives PercentOpen. Radio 50 with bridge 50 falls inside both tolerances and gives
             // null. With a 0.5 tolerance, 30.4 against 30 still counts as equal.
-            if (reportedIsComplement && !reportedMatches) {
+            if (reportedMatches && !reportedIsComplement) {
                 return PositionScale.PercentClosed;
             }
-            if (reportedMatches && !reportedIsComplement) {
+            if (reportedIsComplement && !reportedMatches) {
                 return PositionScale.PercentOpen;
             }
             return null;

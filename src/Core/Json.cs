@@ -91,12 +91,12 @@ namespace TriMesh.Core
                 return;
             }
 
-            IEnumerable era = value as IEnumerable;
-            if (era != null)
+            IEnumerable items = value as IEnumerable;
+            if (items != null)
             {
                 sb.Append('[');
                 bool first = true;
-                foreach (object item in era)
+                foreach (object item in items)
                 {
                     if (!first) sb.Append(',');
                     first = false;

@@ -330,8 +330,8 @@ namespace TriMesh.Core
         public void Remember(string uid, int level)
         {
             // A level outside 0 to 100 is dropped, not pulled into range.
-            int? clamped = ValidLevel(level);
-            if (string.IsNullOrEmpty(uid) || !clamped.HasValue) return;
+            int? valid = ValidLevel(level);
+            if (string.IsNullOrEmpty(uid) || !valid.HasValue) return;
 
             KnownShadesChange? raise;
             raise = null;
@@ -341,9 +341,9 @@ namespace TriMesh.Core
                 if (entries.TryGetValue(uid, out existing))
                 {
                     // Commanding the same level again raises nothing.
-                    if (existing.Level != clamped)
+                    if (existing.Level != valid)
                     {
-                        entries[uid] = new Entry(uid, existing.Label, existing.Room, clamped);
+                        entries[uid] = new Entry(uid, existing.Label, existing.Room, valid);
                         raise = KnownShadesChange.Level;
                     }
                 }
@@ -351,7 +351,7 @@ namespace TriMesh.Core
                 {
                     // A move can be remembered before discovery has seen the shade. Remember it
                     // under the uid; a discovery that knows the name replaces it later.
-                    entries[uid] = new Entry(uid, uid, "", clamped);
+                    entries[uid] = new Entry(uid, uid, "", valid);
                     // Past MaxShades an unseen shade's move is not remembered, and nothing is
                     // logged. A new entry changes the list, not just a level, so it is raised as
                     // List.

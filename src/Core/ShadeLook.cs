@@ -67,9 +67,9 @@ namespace TriMesh.Core {
             };
             // The icon comes from the shown value, not from OpenPercent, so an unknown position
             // gets the partly-open icon even when a previous percent is displayed.
-            string open = IconFor(shown);
+            string icon = IconFor(shown);
             // Offline appends the suffix, e.g. "icShadesClosed" becomes "icShadesClosedDisabled".
-            look.TileIcon = state.IsOnline ? open : open + Disabled;
+            look.TileIcon = state.IsOnline ? icon : icon + Disabled;
             return look;
         }
 
@@ -98,8 +98,8 @@ namespace TriMesh.Core {
                 BatteryText = "",
                 BatteryIcon = group.LowBattery ? IconLowBattery : ""
             };
-            string open = IconFor(shown);
-            look.TileIcon = group.IsOnline ? open : open + Disabled;
+            string icon = IconFor(shown);
+            look.TileIcon = group.IsOnline ? icon : icon + Disabled;
             return look;
         }
 

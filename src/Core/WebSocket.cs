@@ -341,24 +341,24 @@ public sealed class WebSocketConnector : IWebSocketConnector
 
     private static void SendUpgrade(Stream stream, WebSocketRequest request, string key)
     {
-        var request_text = new StringBuilder();
+        var requestText = new StringBuilder();
         // An empty or null Path becomes "/".
-        request_text.Append("GET ").Append(string.IsNullOrEmpty(request.Path) ? "/" : request.Path)
+        requestText.Append("GET ").Append(string.IsNullOrEmpty(request.Path) ? "/" : request.Path)
             .Append(" HTTP/1.1\r\n");
         // Must match the name that TLS authenticated.
-        request_text.Append("Host: ").Append(HostHeader(request.Host, request.Port)).Append("\r\n");
-        request_text.Append("Upgrade: websocket\r\n");
-        request_text.Append("Connection: Upgrade\r\n");
-        request_text.Append("Sec-WebSocket-Key: ").Append(key).Append("\r\n");
-        request_text.Append("Sec-WebSocket-Version: 13\r\n");
+        requestText.Append("Host: ").Append(HostHeader(request.Host, request.Port)).Append("\r\n");
+        requestText.Append("Upgrade: websocket\r\n");
+        requestText.Append("Connection: Upgrade\r\n");
+        requestText.Append("Sec-WebSocket-Key: ").Append(key).Append("\r\n");
+        requestText.Append("Sec-WebSocket-Version: 13\r\n");
         // No header is sent for a null or empty token, and the upgrade goes out unauthenticated.
         if (!string.IsNullOrEmpty(request.BearerToken))
-            request_text.Append("Authorization: Bearer ").Append(request.BearerToken).Append("\r\n");
+            requestText.Append("Authorization: Bearer ").Append(request.BearerToken).Append("\r\n");
         if (!string.IsNullOrEmpty(request.UserAgent))
-            request_text.Append("User-Agent: ").Append(request.UserAgent).Append("\r\n");
-        request_text.Append("\r\n");
+            requestText.Append("User-Agent: ").Append(request.UserAgent).Append("\r\n");
+        requestText.Append("\r\n");
 
-        var bytes = Encoding.UTF8.GetBytes(request_text.ToString());
+        var bytes = Encoding.UTF8.GetBytes(requestText.ToString());
         try
         {
             stream.Write(bytes, 0, bytes.Length);
