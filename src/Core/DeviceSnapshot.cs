@@ -100,17 +100,17 @@ namespace TriMesh.Core {
             // Missing strings become "", never null, so LabelOf, ProtocolLabelOf and DescribeRaw
             // can test Length with no null check. Uid, NativeId and Protocol must be set before
             // the label, room and radio label below, which read them from s.
-            s.Uid = Core.Json.AsString(Core.Json.Select(dev, "uid")) ?? "";
-            s.Protocol = Core.Json.AsString(Core.Json.Select(dev, "protocol")) ?? "";
-            s.NativeId = Core.Json.AsString(Core.Json.Select(dev, "nativeId")) ?? "";
-            s.Type = Core.Json.AsString(Core.Json.Select(dev, "display", "type")) ?? "";
-            s.Model = Core.Json.AsString(Core.Json.Select(dev, "display", "model")) ?? "";
+            s.Uid = Json.AsString(Json.Select(dev, "uid")) ?? "";
+            s.Protocol = Json.AsString(Json.Select(dev, "protocol")) ?? "";
+            s.NativeId = Json.AsString(Json.Select(dev, "nativeId")) ?? "";
+            s.Type = Json.AsString(Json.Select(dev, "display", "type")) ?? "";
+            s.Model = Json.AsString(Json.Select(dev, "display", "model")) ?? "";
             s.Label = LabelOf(dev, s);
             s.Room = RoomOf(dev);
             s.ProtocolLabel = ProtocolLabelOf(dev, s);
 
-            s.CanMove = Core.Json.AsBool(Core.Json.Select(dev, "capabilities", "motor", "move")) ?? false;
-            s.CanSetPosition = Core.Json.AsBool(Core.Json.Select(dev, "capabilities", "motor", "position")) ?? false;
+            s.CanMove = Json.AsBool(Json.Select(dev, "capabilities", "motor", "move")) ?? false;
+            s.CanSetPosition = Json.AsBool(Json.Select(dev, "capabilities", "motor", "position")) ?? false;
             // IsDordavanBox has to be set before IsShade, which reads it.
             s.IsDordavanBox = NotAShade.Contains(s.Uid);
             // A motor this program drives; the box is skipped explicitly whatever it reports.
@@ -120,14 +120,14 @@ namespace TriMesh.Core {
             // through it. A scale passed in wins even over the device's own evidence.
             s.ReportedScale = scale ?? ScaleEvidence(dev) ?? DefaultScale(s.Protocol);
             // The raw value is kept alongside the percentage.
-            s.ReportedPosition = Core.Json.AsNumber(Core.Json.Select(dev, "properties", "motor.position"));
+            s.ReportedPosition = Json.AsNumber(Json.Select(dev, "properties", "motor.position"));
             // Example: a bridge report of 30 on a PercentClosed motor gives Position 70. A report
             // of 120 or NaN gives Position null.
             s.Position = ToPercentOpen(Known(s.ReportedPosition), s.ReportedScale);
-            s.MovingTo = ToPercentOpen(Known(Core.Json.AsNumber(Core.Json.Select(dev, "properties", "motor.movingTo"))),
+            s.MovingTo = ToPercentOpen(Known(Json.AsNumber(Json.Select(dev, "properties", "motor.movingTo"))),
                                        s.ReportedScale);
-            s.Battery = Core.Json.AsNumber(Core.Json.Select(dev, "properties", "diags.battery"));
-            s.CommandStatus = Core.Json.AsString(Core.Json.Select(dev, "properties", "diags.commandStatus"));
+            s.Battery = Json.AsNumber(Json.Select(dev, "properties", "diags.battery"));
+            s.CommandStatus = Json.AsString(Json.Select(dev, "properties", "diags.commandStatus"));
             s.Groups = GroupsOf(dev).AsReadOnly();
             return s;
         }
@@ -164,15 +164,15 @@ namespace TriMesh.Core {
         ///
         /// Returns null when there is no evidence, so the caller applies nothing.</summary>
         public static PositionScale? ScaleEvidence(IDictionary<string, object> dev) {
-            string protocol = Core.Json.AsString(Core.Json.Select(dev, "protocol"));
+            string protocol = Json.AsString(Json.Select(dev, "protocol"));
             double? carried;
             if (protocol == "synergy") {
-                object pos = Core.Json.Select(dev, "properties",
-                                              "_raw", "position");
-                carried = Core.Json.AsNumber(Core.Json.Select(pos, "value"));
+                object pos = Json.Select(dev, "properties",
+                                         "_raw", "position");
+                carried = Json.AsNumber(Json.Select(pos, "value"));
                 // A missing status is not taken as moving. Only a reported status other than
                 // "stopped" ends the check.
-                string pstatus = Core.Json.AsString(Core.Json.Select(pos, "status"));
+                string pstatus = Json.AsString(Json.Select(pos, "status"));
                 // A coordinator that reports any status other than "stopped" is still
                 // travelling, so its reading is not evidence.
                 if (pstatus != null && pstatus != "stopped") {
@@ -180,11 +180,11 @@ namespace TriMesh.Core {
                 }
             } else if (protocol == "sdn") {
                 // A motor still heading somewhere is not at rest.
-                carried = Core.Json.AsNumber(Core.Json.Select(dev, "properties", "_raw",
-                                                              "MOTOR_POSITION",
-                                                              "Position_percentage"));
-                double? movingTo = Core.Json.AsNumber(Core.Json.Select(dev, "properties",
-                                                                        "motor.movingTo"));
+                carried = Json.AsNumber(Json.Select(dev, "properties", "_raw",
+                                                    "MOTOR_POSITION",
+                                                    "Position_percentage"));
+                double? movingTo = Json.AsNumber(Json.Select(dev, "properties",
+                                                              "motor.movingTo"));
                 // Any movingTo value counts, even one outside 0..100.
                 if (movingTo != null) {
                     return null;
@@ -193,8 +193,8 @@ namespace TriMesh.Core {
                 return null;
             }
 
-            double? reported = Core.Json.AsNumber(Core.Json.Select(dev, "properties",
-                                                                   "motor.position"));
+            double? reported = Json.AsNumber(Json.Select(dev, "properties",
+                                                         "motor.position"));
             // Both readings must lie within 0..100. A missing or out-of-range one gives no
             // evidence.
             if (Known(carried) == null || Known(reported) == null) {
@@ -235,7 +235,7 @@ namespace TriMesh.Core {
         }
 
         private static string LabelOf(IDictionary<string, object> dev, DeviceSnapshot s) {
-            string label = Core.Json.AsString(Core.Json.Select(dev, "display", "label"));
+            string label = Json.AsString(Json.Select(dev, "display", "label"));
             // Fallback order is label, then NativeId, then Uid, then "unknown", so Label is never
             // empty.
             if (!String.IsNullOrEmpty(label)) {
@@ -248,17 +248,17 @@ namespace TriMesh.Core {
         }
 
         private static string RoomOf(IDictionary<string, object> dev) {
-            string room = Core.Json.AsString(Core.Json.Select(dev, "display", "location"));
+            string room = Json.AsString(Json.Select(dev, "display", "location"));
             // An empty display location also falls through to info.location. The result is ""
             // rather than null when neither is set.
             if (String.IsNullOrEmpty(room)) {
-                room = Core.Json.AsString(Core.Json.Select(dev, "properties", "info.location"));
+                room = Json.AsString(Json.Select(dev, "properties", "info.location"));
             }
             return room ?? "";
         }
 
         private static string ProtocolLabelOf(IDictionary<string, object> dev, DeviceSnapshot s) {
-            string label = Core.Json.AsString(Core.Json.Select(dev, "display", "protocolLabel"));
+            string label = Json.AsString(Json.Select(dev, "display", "protocolLabel"));
             if (!String.IsNullOrEmpty(label)) {
                 return label;
             }
@@ -268,27 +268,27 @@ namespace TriMesh.Core {
         }
 
         private static Availability AvailabilityOf(IDictionary<string, object> dev) {
-            object av = Core.Json.Select(dev, "availability");
+            object av = Json.Select(dev, "availability");
             // An availability that is missing, or is not an object, reads as Unknown.
-            if (Core.Json.AsObject(av) == null) {
+            if (Json.AsObject(av) == null) {
                 return Availability.Unknown;
             }
             // Closest first: the radio is what fails (the usual case) before "no one
             // is answering anywhere", so a powered-off device behind a working gateway
             // reads as its radio, not as the whole module being gone.
-            if (Core.Json.AsBool(Core.Json.Select(av, "protocolOnline")) == false) {
+            if (Json.AsBool(Json.Select(av, "protocolOnline")) == false) {
                 return Availability.Offline;
             }
             // protocolOnline being true or missing decides nothing. deviceOnline is asked next,
             // then tcpConnected.
-            bool? deviceOnline = Core.Json.AsBool(Core.Json.Select(av, "deviceOnline"));
+            bool? deviceOnline = Json.AsBool(Json.Select(av, "deviceOnline"));
             if (deviceOnline == true) {
                 return Availability.Online;
             }
             if (deviceOnline == false) {
                 return Availability.Offline;
             }
-            bool? tcpConnected = Core.Json.AsBool(Core.Json.Select(av, "tcpConnected"));
+            bool? tcpConnected = Json.AsBool(Json.Select(av, "tcpConnected"));
             if (tcpConnected == true) {
                 return Availability.Online;
             }
@@ -301,14 +301,14 @@ namespace TriMesh.Core {
         private static List<string> GroupsOf(IDictionary<string, object> dev) {
             // display.groups is used whenever it yields an array. properties.groups is read only
             // when it does not.
-            List<object> arr = Core.Json.AsArray(Core.Json.Select(dev, "display", "groups"))
-                               ?? Core.Json.AsArray(Core.Json.Select(dev, "properties", "groups"));
+            List<object> arr = Json.AsArray(Json.Select(dev, "display", "groups"))
+                               ?? Json.AsArray(Json.Select(dev, "properties", "groups"));
             List<string> groups = new List<string>();
             if (arr == null) {
                 return groups;
             }
             foreach (object g in arr) {
-                string s = Core.Json.AsString(g);
+                string s = Json.AsString(g);
                 // Empty and repeated ids are dropped. The first occurrence keeps its place, so
                 // Groups follows the bridge's order.
                 if (!String.IsNullOrEmpty(s) && !groups.Contains(s)) {
@@ -334,14 +334,14 @@ namespace TriMesh.Core {
                 can.Add("position");
             }
             // Any value under capabilities.switch, whatever it says, counts as on/off.
-            if (Core.Json.Select(Raw, "capabilities", "switch") != null) {
+            if (Json.Select(Raw, "capabilities", "switch") != null) {
                 can.Add("on/off");
             }
             // Only a brightness of exactly true counts as dimming. A light without it is reported
             // as on/off only.
-            if (Core.Json.AsBool(Core.Json.Select(Raw, "capabilities", "light", "brightness")) == true) {
+            if (Json.AsBool(Json.Select(Raw, "capabilities", "light", "brightness")) == true) {
                 can.Add("dim");
-            } else if (Core.Json.Select(Raw, "capabilities", "light") != null) {
+            } else if (Json.Select(Raw, "capabilities", "light") != null) {
                 can.Add("light on/off");
             }
             return can.Count == 0 ? "nothing this driver drives yet" : String.Join(", ", can.ToArray());
@@ -376,14 +376,14 @@ namespace TriMesh.Core {
             sb.Append("  can do: ").Append(CanDo()).Append('\n');
             // A PercentOpen device shows its reported figure as it is, so only PercentClosed needs
             // the explanation.
-            if (ReportedScale == Core.PositionScale.PercentClosed) {
+            if (ReportedScale == PositionScale.PercentClosed) {
                 // The shown position is not the bridge's figure, so say what was reported
                 // and how it became the percentage shown.
                 sb.Append("  position: this motor counts 0 as open, so the bridge's ")
                   .Append(ReportedPosition == null ? "(none)" : ReportedPosition.Value.ToString("0.###", CultureInfo.InvariantCulture))
                   .Append(" is shown as ").Append(DescribePosition()).Append('\n');
             }
-            IDictionary<string, object> props = Core.Json.AsObject(Core.Json.Select(Raw, "properties"));
+            IDictionary<string, object> props = Json.AsObject(Json.Select(Raw, "properties"));
             if (props == null || props.Count == 0) {
                 sb.Append("  no properties reported\n");
                 return sb.ToString();
@@ -395,16 +395,16 @@ namespace TriMesh.Core {
                 if (name == "_raw") {
                     continue; // the radio's own vocabulary, shown in its own block below
                 }
-                sb.Append("  ").Append(name).Append(" = ").Append(Core.Json.Write(props[name])).Append('\n');
+                sb.Append("  ").Append(name).Append(" = ").Append(Json.Write(props[name])).Append('\n');
             }
             // _raw is skipped in the main list, so each radio property appears only once.
-            IDictionary<string, object> raw = Core.Json.AsObject(Core.Json.Select(props, "_raw"));
+            IDictionary<string, object> raw = Json.AsObject(Json.Select(props, "_raw"));
             if (raw != null && raw.Count > 0) {
                 List<string> rawNames = new List<string>(raw.Keys);
                 rawNames.Sort(StringComparer.Ordinal);
                 sb.Append("  from the radio:\n");
                 foreach (string name in rawNames) {
-                    sb.Append("    ").Append(name).Append(" = ").Append(Core.Json.Write(raw[name])).Append('\n');
+                    sb.Append("    ").Append(name).Append(" = ").Append(Json.Write(raw[name])).Append('\n');
                 }
             }
             return sb.ToString();

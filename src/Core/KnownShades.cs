@@ -333,8 +333,7 @@ namespace TriMesh.Core
             int? valid = ValidLevel(level);
             if (string.IsNullOrEmpty(uid) || !valid.HasValue) return;
 
-            KnownShadesChange? raise;
-            raise = null;
+            KnownShadesChange? raise = null;
             lock (gate)
             {
                 Entry existing;

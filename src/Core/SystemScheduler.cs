@@ -6,7 +6,7 @@ namespace TriMesh.Core
     /// <summary>Real timers.</summary>
     public sealed class SystemScheduler : IScheduler
     {
-        public System.DateTime UtcNow { get { return System.DateTime.UtcNow; } }
+        public DateTime UtcNow { get { return DateTime.UtcNow; } }
 
         /// <summary>
         /// Disposing before the timer fires cancels the action. Disposing afterwards does nothing.
