@@ -437,7 +437,7 @@ namespace TriMesh.Core {
         }
 
         private static int? Valid(int? value) {
-            return value == null || value.Value < 0 || value.Value > Open ? (int?)null : value;
+            return value == null || value.Value < Closed || value.Value > Open ? (int?)null : value;
         }
 
         private void Post(Action work) { queue.Post(work); }

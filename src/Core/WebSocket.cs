@@ -76,7 +76,7 @@ public sealed class WebSocketConnector : IWebSocketConnector
     /// Caps the status line plus all header lines of the upgrade answer, including line breaks
     /// after the first.
     /// </summary>
-    private const int MaxResponseHead = 16 * 1024;
+    internal const int MaxResponseHead = 16 * 1024;
 
     /// <summary>The only protocol the connection may use.</summary>
     internal static SslProtocols TlsProtocols = SslProtocols.Tls12;
@@ -498,7 +498,7 @@ internal sealed class BufferedInput
     /// <summary>
     /// The same size as MaxResponseHead, though a head may span several fills.
     /// </summary>
-    private readonly byte[] buffer = new byte[16 * 1024];
+    private readonly byte[] buffer = new byte[WebSocketConnector.MaxResponseHead];
     private int start;
     private int end;
 
